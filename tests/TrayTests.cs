@@ -77,7 +77,6 @@ public sealed class TrayInProcess : IDisposable
         Parent.Send(line);
         Parent.Send("{\"cmd\":\"init\",\"title\":\"" + mark + "\"}");
         WaitForText(mark);
-        OnUi(() => { });
     }
 
     public void Dispose()
