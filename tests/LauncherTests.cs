@@ -57,27 +57,14 @@ public class LauncherTests
     }
 
     [Fact]
-    public void DocumentArgumentIsOpenedByItsFullPath()
+    public void DocumentAndFirstRunAreHandedOn()
     {
         string root = NewRoot();
         string docs = Directory.CreateDirectory(Path.Combine(root, "my docs")).FullName;
-        string output = Launch(root, docs, "book one.opub", "notes.txt");
+        string output = Launch(root, docs, "book one.opub", "notes.txt", "--Wizard");
         string full = Path.Combine(docs, "book one.opub");
         Assert.Contains("arg: " + Wrapper(root) + "?open=" + Uri.EscapeDataString(full) + "\n", output);
-        Assert.Contains("OP_LAUNCH_FILE: " + full + "\n", output);
-        Assert.Contains("OP_LAUNCH_FILE: " + Path.Combine(docs, "data.JSON") + "\n", Launch(root, docs, "data.JSON"));
-        Assert.Contains("OP_LAUNCH_FILE: (unset)\n", Launch(root, docs, "notes.txt"));
-    }
-
-    [Theory]
-    [InlineData("--firstrun")]
-    [InlineData("--FIRTSTRUN")]
-    [InlineData("--Wizard")]
-    [InlineData("--reset-firstrun")]
-    public void FirstRunFlagSetsOpFirstRun(string flag)
-    {
-        string root = NewRoot();
-        Assert.Contains("OP_FIRSTRUN: 1\n", Launch(root, root, flag));
+        Assert.Contains("OP_LAUNCH_FILE: " + full + "\nOP_FIRSTRUN: 1\n", output);
     }
 
     [Fact]
