@@ -6,7 +6,7 @@
 # Usage: stubs/parent.py [path/to/Tray.exe] [--icon=file]
 import os, socket, subprocess, sys, threading
 
-tray = sys.argv[1] if len(sys.argv) > 1 else "001_OpenPublisherTray/bin/Debug/net48/Tray.exe"
+tray = sys.argv[1] if len(sys.argv) > 1 else "OpenPublisherTray/bin/Debug/net48/Tray.exe"
 server = socket.socket()
 server.bind(("127.0.0.1", 0))
 server.listen(1)
