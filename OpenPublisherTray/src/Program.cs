@@ -183,7 +183,7 @@ namespace OpenPublisherTray {
                 // An item with a submenu sends no click of its own. A leaf sends menu_click only
                 // when its id is positive, so items with id 0 or no id are inert.
                 if (itemDict.ContainsKey("submenu") && itemDict["submenu"] is System.Collections.IEnumerable) PopulateItems(mi.DropDownItems, (System.Collections.IEnumerable)itemDict["submenu"]);
-                else if (itemId > 0) { int capturedId = itemId; mi.Click += (s, e) => SendJson("{\"type\":\"menu_click\",\"id\":" + capturedId + "}"); }
+                else if (itemId > 0) mi.Click += (s, e) => SendJson("{\"type\":\"menu_click\",\"id\":" + itemId + "}");
                 target.Add(mi);
             }
         }
