@@ -130,7 +130,7 @@ namespace OpenPublisherTray {
                             string title = cmd.ContainsKey("title") ? Convert.ToString(cmd["title"]) : "OpenPublisher";
                             // NotifyIcon.Text throws when longer than 63 characters, so the title
                             // is cut to that length; null or empty falls back to the default name.
-                            InvokeUI(() => { if (_tray != null) { string safeT = string.IsNullOrEmpty(title) ? "OpenPublisher" : title; if (safeT.Length > 63) safeT = safeT.Substring(0, 63); _tray.Text = safeT; } });
+                            InvokeUI(() => { if (_tray != null) { string safeTitle = string.IsNullOrEmpty(title) ? "OpenPublisher" : title; if (safeTitle.Length > 63) safeTitle = safeTitle.Substring(0, 63); _tray.Text = safeTitle; } });
                         } else if (cmdVal == "menu") {
                             object itemsObj = cmd.ContainsKey("items") ? cmd["items"] : null;
                             InvokeUI(() => RebuildMenu(itemsObj));
